@@ -128,10 +128,16 @@ public sealed class ColorTweaks : MonoBehaviour
             _profile = profile;
             Capture(grading);
         }
-        else if (!_captured || grading.enabled != _writtenEnabled || !SameBasic(grading.settings.basic, _written))
+        else if (!_captured || !SameBasic(grading.settings.basic, _written))
         {
             // Le jeu a réécrit le color grading : ses nouvelles valeurs deviennent la référence.
             Capture(grading);
+        }
+        else if (grading.enabled != _writtenEnabled)
+        {
+            // Only the flag was toggled: the values in place are still ours, so the baseline keeps
+            // the game's own.
+            _originalEnabled = grading.enabled;
         }
 
         var sat = Plugin.Saturation.Value;

@@ -164,6 +164,9 @@ namespace BorderHeim.Tests
             Plugin.Saturation.Value = 0.5f;
             EngineLoop.Step();
             Grading(first, true, 0.7f, 1f, 0f);
+            first.colorGrading.enabled = false;
+            RunToCheck();
+            Grading(first, true, 0.7f, 1f, 0f);
             _camera.GetComponent<PostProcessingBehaviour>().profile = GameScene.NewProfile(1f, 1f, 0f);
             RunToCheck();
             Grading(first, false, 1.4f, 1f, 0f);
