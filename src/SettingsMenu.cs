@@ -10,8 +10,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
