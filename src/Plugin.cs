@@ -30,7 +30,7 @@ namespace BorderHeim
         /// match the shader names exactly or the shader is treated as absent.
         /// </summary>
         internal const string BundleFileName = "borderheim";
-        internal const string ShaderName = "Hidden/BorderHeim/Outline";
+        internal const string OutlineShaderName = "Hidden/BorderHeim/Outline";
         internal const string CelShaderName = "Hidden/BorderHeim/CelShading";
 
         internal static ManualLogSource Log;
@@ -99,7 +99,7 @@ namespace BorderHeim
             Instance = this;
 
             BindConfig();
-            LoadShader();
+            LoadShaders();
 
             _harmony = new Harmony(PluginGuid);
             ApplyPatches();
@@ -308,7 +308,7 @@ namespace BorderHeim
             catch (Exception ex) { Log.LogWarning($"Mise à jour des réglages : {ex.Message}"); }
         }
 
-        private void LoadShader()
+        private void LoadShaders()
         {
             // Info.Location is the path of the plugin DLL, so the bundle is looked for in that
             // same folder.
@@ -331,7 +331,7 @@ namespace BorderHeim
             // it, so they stay usable for the rest of the session.
             bundle.Unload(false);
 
-            OutlineShader = CheckShader(shaders, ShaderName);
+            OutlineShader = CheckShader(shaders, OutlineShaderName);
             CelShader = CheckShader(shaders, CelShaderName);
         }
 

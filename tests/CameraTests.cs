@@ -24,7 +24,7 @@ namespace BorderHeim.Tests
         private CommandBuffer[] Buffers => _camera.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque);
         private CommandBuffer.Command[] Commands => Buffers.SelectMany(buffer => buffer.Commands).ToArray();
         private PostProcessingProfile Profile => _camera.GetComponent<PostProcessingBehaviour>().profile;
-        private Material Outline => Drawn(Plugin.ShaderName);
+        private Material Outline => Drawn(Plugin.OutlineShaderName);
 
         private void Load()
         {

@@ -24,7 +24,7 @@ namespace BorderHeim.Tests
             Assert.Equal(21, keys.Length);
             Assert.Contains("Opacité = 0.9", keys);
             Assert.Contains("Couleur = 000000FF", keys);
-            Assert.Equal(Plugin.ShaderName, Plugin.OutlineShader.name);
+            Assert.Equal(Plugin.OutlineShaderName, Plugin.OutlineShader.name);
             Assert.Equal(Plugin.CelShaderName, Plugin.CelShader.name);
             Assert.Contains("[Info: BorderHeim] BorderHeim 1.1.0 par ZenbeDor chargé.", Output.ToString());
             Assert.DoesNotContain("non appliqué", Output.ToString());
@@ -66,9 +66,9 @@ namespace BorderHeim.Tests
                 Assert.Null(Plugin.OutlineShader);
                 EngineLoop.Quit();
 
-                File.WriteAllText(BundlePath, "Shader: " + Plugin.ShaderName + "\n");
+                File.WriteAllText(BundlePath, "Shader: " + Plugin.OutlineShaderName + "\n");
                 Start();
-                Assert.Equal(Plugin.ShaderName, Plugin.OutlineShader.name);
+                Assert.Equal(Plugin.OutlineShaderName, Plugin.OutlineShader.name);
                 Assert.Null(Plugin.CelShader);
                 Assert.Contains("Shader 'Hidden/BorderHeim/CelShading' absent du bundle", Output.ToString());
             }
