@@ -72,11 +72,11 @@ namespace BorderHeim
         internal static ConfigEntry<float> Brightness;
         internal static ConfigEntry<float> Contrast;
 
+        private Harmony _harmony;
         /// <summary>
         /// A value of -1 means no save is pending. Otherwise it holds the realtimeSinceStartup time
         /// after which Update writes the config.
         /// </summary>
-        private Harmony _harmony;
         private float _saveAt = -1f;
         private const float SaveDelay = 1.0f;
 
