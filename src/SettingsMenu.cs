@@ -59,7 +59,7 @@ namespace BorderHeim
         /// Thickness 1.2 gives "[1.20 px]", Saturation 0.95 gives "[95 %]" and Brightness 0.25
         /// gives "[+0.25]", while Brightness 0 gives "[0.00]" with no sign.
         /// </summary>
-        private static SliderBinding[] CreateBindings()
+        private static SliderBinding[] CreateSliderBindings()
         {
             return new[]
             {
@@ -251,7 +251,7 @@ namespace BorderHeim
 
             // Chaque curseur est placé juste après le précédent.
             var anchor = row;
-            _sliders = CreateBindings();
+            _sliders = CreateSliderBindings();
             foreach (var slider in _sliders)
             {
                 // CloneRow appends the clone at the end, and the next line moves it to just after
@@ -346,7 +346,7 @@ namespace BorderHeim
         }
 
         /// <summary>Modèle : premier élément sous la racine qui n'est pas un des nôtres.</summary>
-        private static T FindTemplate<T>(Transform root, string ownName) where T : Component
+        private static T FindTemplate<T>(Transform root, string ownPrefix) where T : Component
         {
             // Includes inactive objects and walks in hierarchy order, so the first suitable
             // control in the tree wins. The result is null when every control belongs to the mod.
@@ -355,7 +355,7 @@ namespace BorderHeim
                 // Skips controls inside a row that carries the marker, and as a second check,
                 // controls named with the mod's prefix.
                 if (candidate.GetComponentInParent<BorderHeimMarker>() != null
-                    || candidate.name.StartsWith(ownName, StringComparison.Ordinal))
+                    || candidate.name.StartsWith(ownPrefix, StringComparison.Ordinal))
                 {
                     continue;
                 }
@@ -366,13 +366,13 @@ namespace BorderHeim
 
         /// <summary>Le modèle d'un curseur : dernier curseur dont toute la chaîne de parents
         /// jusqu'à la racine est active, en dehors des nôtres.</summary>
-        private static T FindLastVisible<T>(Transform root, string ownName) where T : Component
+        private static T FindLastVisible<T>(Transform root, string ownPrefix) where T : Component
         {
             T last = default(T);
             foreach (var candidate in root.GetComponentsInChildren<T>(true))
             {
                 if (candidate.GetComponentInParent<BorderHeimMarker>() != null
-                    || candidate.name.StartsWith(ownName, StringComparison.Ordinal))
+                    || candidate.name.StartsWith(ownPrefix, StringComparison.Ordinal))
                 {
                     continue;
                 }
@@ -636,15 +636,15 @@ namespace BorderHeim
             var corners = new Vector3[4];
 
             // 1) Le conteneur des cases à cocher doit descendre jusqu'à notre dernière ligne.
-            var settingsRow = FindRow(_toggle.transform, content).parent as RectTransform;
-            if (settingsRow != null && settingsRow != content)
+            var toggleContainer = FindRow(_toggle.transform, content).parent as RectTransform;
+            if (toggleContainer != null && toggleContainer != content)
             {
-                settingsRow.GetWorldCorners(corners);
+                toggleContainer.GetWorldCorners(corners);
                 // Corner 1 is the top-left and corner 0 the bottom-left. Dividing by the lossy
                 // scale converts world distances into the container's local units, and a zero
                 // scale falls back to 1.
                 float top = corners[1].y;
-                float scale = Mathf.Approximately(settingsRow.lossyScale.y, 0f) ? 1f : settingsRow.lossyScale.y;
+                float scale = Mathf.Approximately(toggleContainer.lossyScale.y, 0f) ? 1f : toggleContainer.lossyScale.y;
                 var toggleRow = FindRow(_toggle.transform, content) as RectTransform;
                 if (toggleRow != null)
                 {
@@ -655,18 +655,18 @@ namespace BorderHeim
                     float want = (top - corners[0].y) / scale + 8f;
                     // The container is only ever grown, and the 0.5 tolerance avoids resizing it
                     // over rounding differences.
-                    if (want > settingsRow.rect.height + 0.5f)
+                    if (want > toggleContainer.rect.height + 0.5f)
                     {
-                        var layoutElement = settingsRow.GetComponent<LayoutElement>();
+                        var layoutElement = toggleContainer.GetComponent<LayoutElement>();
                         if (layoutElement == null)
                         {
-                            layoutElement = settingsRow.gameObject.AddComponent<LayoutElement>();
+                            layoutElement = toggleContainer.gameObject.AddComponent<LayoutElement>();
                         }
                         // The LayoutElement makes the parent layout group respect the new height,
                         // and the size is also set directly so it applies at once.
                         layoutElement.minHeight = want;
                         layoutElement.preferredHeight = want;
-                        settingsRow.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, want);
+                        toggleContainer.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, want);
                         // Rebuilt again so the content's children are measured after the container
                         // has grown.
                         LayoutRebuilder.ForceRebuildLayoutImmediate(content);
@@ -740,7 +740,7 @@ namespace BorderHeim
 
         /// <summary>
         /// Slider, ValueTmp and ValueLegacy are filled during injection. The other fields come from
-        /// CreateBindings.
+        /// CreateSliderBindings.
         /// </summary>
         private class SliderBinding
         {
