@@ -252,15 +252,14 @@ namespace BorderHeim
             // Chaque curseur est placé juste après le précédent.
             var anchor = row;
             _sliders = CreateSliderBindings();
-            foreach (var slider in _sliders)
+            foreach (var binding in _sliders)
             {
                 // CloneRow appends the clone at the end, and the next line moves it to just after
                 // the anchor. For example, with the template at index 7 the clones land at 8, 9,
                 // 10, 11 and 12, so the sliders stay together directly below the template.
-                var clone = CloneRow(row, SliderObjectPrefix + slider.Id);
+                var clone = CloneRow(row, SliderObjectPrefix + binding.Id);
                 clone.transform.SetSiblingIndex(anchor.GetSiblingIndex() + 1);
                 anchor = clone.transform;
-                var binding = slider;
                 binding.Slider = clone.GetComponentInChildren<Slider>(true);
                 binding.Slider.onValueChanged = new Slider.SliderEvent();
                 binding.Slider.interactable = true;
